@@ -1,0 +1,11 @@
+namespace ZenriVel.PixelEditor.Core
+{
+    public enum MixBrightnessMode
+    {
+        full,
+        manual,
+        strobe,
+        fade_in_and_out
+    }
+
+}

@@ -1,0 +1,11 @@
+namespace ZenriVel.PixelEditor.Core
+{
+    public enum PropGroupArrangement
+    {
+        Horizontal,
+        Vertical,
+        Preview,
+        Nested,
+        none
+    }
+}

@@ -1,0 +1,10 @@
+namespace ZenriVel.PixelEditor.Core
+{
+    public enum PropLineType
+    {
+        Closed,
+        Connected,
+        Unconnected,
+        Points
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZenriVel.PixelEditor.Core
+{
+    public enum PropSequenceMethod
+    {
+        PixelEditor,
+        Traditional
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZenriVel.PixelEditor.Core
+{
+    public enum PropShapeType
+    {
+        Predefined,
+        Custom
+    }
+}

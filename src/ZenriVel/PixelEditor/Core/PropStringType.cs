@@ -1,0 +1,9 @@
+namespace ZenriVel.PixelEditor.Core
+{
+    public enum PropStringType
+    {
+        Traditional,
+        RGB,
+        DumbRGB
+    }
+}

@@ -1,0 +1,13 @@
+namespace ZenteTro
+{
+    /// <summary>
+    /// Progress of intensity data calculation.
+    /// </summary>
+    public enum IntensityDataStateEnum
+    {
+        unknown,
+        calculating,
+        ready,
+        error
+    }
+}
