@@ -138,7 +138,8 @@ namespace ZenriVel.PixelEditor.Core
         DASHER = 4,
         BSOFT_DIGITAL_IO = 5,
         SEQUENCE = 6,
-        DMX = 7
+        DMX = 7,
+        OLD_LOR = 8
     }
 
     /// <summary>
@@ -174,17 +175,6 @@ namespace ZenriVel.PixelEditor.Core
         /// combined dimmer applied to the inputs
         /// </summary>
         combined = 2
-    }
-
-    /// <summary>
-    /// Used in the GUI to select the range of the sequence with which to work
-    /// </summary>
-    public enum PlaybackRange
-    {
-        /// <summary>
-        /// Members are implicitly numbered 0 to 3, and visible is the default value.
-        /// </summary>
-        visible, full, beginning2visible, visible2end
     }
 
     /// <summary>

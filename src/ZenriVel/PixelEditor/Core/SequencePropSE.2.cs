@@ -4,10 +4,8 @@ using BelmeVan;
 
 namespace ZenriVel.PixelEditor.Core
 {
-    public class SequencePropSE : SequencePropBase
+    public partial class SequencePropSE : SequencePropBase
     {
-        private readonly SeqEventCollectionSE[] EventTracks;
-
         public SequencePropSE(IPropOrGroup prop, SequenceClass seq) : base(prop, seq)
         {
             // One single-channel track per prop channel, each tied to the sequence channel found
@@ -31,42 +29,6 @@ namespace ZenriVel.PixelEditor.Core
                 new SeqEventCollectionSE(this, channel)
             };
             Rank = (int)PropDisplayRetrievalType.None;
-        }
-
-        /// <summary>
-        /// Without a prop, the name comes from the single track's display name.
-        /// </summary>
-        public override string PropName { get { return PropOrGroup != null ? PropOrGroup.Name : EventTracks[0].GridDisplayName; }}
-        public override string PropId { get { return(PropOrGroup != null ? PropOrGroup.id : string.Empty); }}
-        public override SeqEventCollectionBase GetEventTrack(int trackIdx) { return EventTracks[trackIdx]; }
-        public override void GetIntensityValue(int channelIdx, int tick, out byte intensity, out bool hasEffect)
-        {
-            byte[] intensityData = EventTracks[channelIdx].IntensityData;
-
-            // A track with no intensity data reports no effect on any tick, whichever tick is
-            // asked for.
-            if (intensityData == null)
-            {
-                intensity = 0;
-                hasEffect = false;
-            }
-            else
-            {
-                intensity = intensityData[tick];
-                hasEffect = true;
-            }    
-        }
-        public override int EventTrackCount { get { return EventTracks.Count(); } }
-        public override PropSequenceMethod SequenceMethod { get { return PropSequenceMethod.Traditional; } }
-        public override void WriteXml(System.Xml.XmlWriter writer)
-        {
-            // Only identity and rank are written. The channel events themselves are not written
-            // here.
-            writer.WriteStartElement(XmlTag);
-            writer.WriteAttributeString("id", PropId);
-            writer.WriteAttributeString("name", PropName);
-            writer.WriteAttributeString("Rank", Rank.ToString());
-            writer.WriteEndElement();
         }
 
         public override void ReadXml(System.Xml.XmlReader reader)

@@ -13,32 +13,9 @@ using BelmeVan;
 
 namespace ZenriVel.PixelEditor.Core
 {
-   public class SequencePropSE : SequencePropBase
+   public partial class SequencePropSE : SequencePropBase
    {
       private readonly SeqEventCollectionSE[] EventTracks;
-
-      public SequencePropSE(IPropOrGroup prop, SequenceClass seq)
-         : base(prop, seq)
-      {
-         // The track index equals the prop's channel index, which GetEventTrack and
-         // GetIntensityValue rely on.
-         EventTracks = new SeqEventCollectionSE[prop.TotalChannels()];
-         for (Int32 i = 0; i < EventTracks.Length; i++)
-         {
-            String csname = prop.ChannelString(i);
-            IChannel seChannel = seq.FindSEChannel(csname);
-            EventTracks[i] = new SeqEventCollectionSE(this, seChannel);
-         }
-
-         Rank = 0;    // for ordering in the sequence editor grid
-      }
-      public SequencePropSE(SequenceClass seq, IChannel channel)
-         : base(null, seq)
-      {
-         EventTracks = new SeqEventCollectionSE[1];
-         EventTracks[0] = new SeqEventCollectionSE(this, channel);
-         Rank = 0;
-      }
 
       public override String PropName
       {
@@ -87,19 +64,5 @@ namespace ZenriVel.PixelEditor.Core
          writer.WriteAttributeString("Rank", Rank.ToString());
          writer.WriteEndElement();
       }
-
-      public override void ReadXml(XmlReader reader)
-      {
-         // Rank is read when present. Otherwise it becomes 4 only when ShowInGrid is "True", and
-         // it keeps the constructor's 0 in every other case.
-         reader.MoveToContent();
-         String sRank = reader.GetAttribute("Rank");
-         String sShowInGrid = reader.GetAttribute("ShowInGrid");    // for Pre-split version 3 format
-         if (!String.IsNullOrEmpty(sRank))
-            Rank = Convert.ToInt32(sRank);
-         else if (sShowInGrid == "True")
-            Rank = 4;  // for Pre-split version 3 format
-      }
-
    }
 }

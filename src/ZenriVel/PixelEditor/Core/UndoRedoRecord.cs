@@ -6,25 +6,6 @@ using System.Collections.Generic;
 
 namespace ZenriVel.PixelEditor.Core
 {
-    public static class ListStackExtensions
-    {
-        /// <summary>
-        /// Inserts at index 0, so Pop returns the most recently pushed record first.
-        /// </summary>
-        public static void Push(this List<IUndoRedoRecord> list, IUndoRedoRecord item)
-        {
-            list.Insert(0, item);
-        }
-
-        public static IUndoRedoRecord Pop(this List<IUndoRedoRecord> list)
-        {
-            // Popping an empty list throws ArgumentOutOfRangeException.
-            IUndoRedoRecord item = list[0];
-            list.RemoveAt(0);
-            return item;
-        }
-    }
-
     public class UndoRedoRecord<T> : IUndoRedoRecord
     {
         private UndoRedoOperation<T> _operation;

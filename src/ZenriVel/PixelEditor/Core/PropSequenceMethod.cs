@@ -1,8 +1,0 @@
-namespace ZenriVel.PixelEditor.Core
-{
-    public enum PropSequenceMethod
-    {
-        PixelEditor,
-        Traditional
-    }
-}

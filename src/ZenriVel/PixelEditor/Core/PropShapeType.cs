@@ -1,8 +1,0 @@
-namespace ZenriVel.PixelEditor.Core
-{
-    public enum PropShapeType
-    {
-        Predefined,
-        Custom
-    }
-}

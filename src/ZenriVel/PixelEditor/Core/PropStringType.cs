@@ -1,9 +1,0 @@
-namespace ZenriVel.PixelEditor.Core
-{
-    public enum PropStringType
-    {
-        Traditional,
-        RGB,
-        DumbRGB
-    }
-}
