@@ -1043,7 +1043,7 @@ namespace ZenriVel.PixelEditor.Core
                   }
 
                   break;
-               case PropGroupArrangement.Default:
+               case PropGroupArrangement.none:
                default:
                   break;
             }

@@ -453,7 +453,7 @@ namespace ZenriVel.PixelEditor.Core
       private void MoveTimingMarkWithUndo(int timelineIdx, int markIdx, int markNewCSec)
       {
          int oldCSec = StartCentisecond(timelineIdx, markIdx);
-         Push(new UndoRedoOperation<TimingGridStruct>(evt => MoveTimingMarkWithUndo(evt.timelineIdx, evt.markIdx, evt.markCSec), new TimingGridStruct(timelineIdx, markIdx, oldCSec), "TimingMarkMove"));
+         Push(new UndoRedoOperation<TimingGridStruct>(evt => MoveTimingMarkWithUndo(evt.timelineIdx, evt.markIdx, evt.markCSec)), new TimingGridStruct(timelineIdx, markIdx, oldCSec), "TimingMarkMove");
          TimingGrid(timelineIdx).DragTiming(markIdx, markNewCSec, TotalCentiseconds);
          UnsavedSEChanges = true;
       }
@@ -490,7 +490,7 @@ namespace ZenriVel.PixelEditor.Core
          // moves, so one undo reverses the whole drag.
          using(StartTransaction())
          {
-            Push(new UndoRedoOperation<TimingGridStruct>(evt => MoveTimingMarkWithUndo(evt.timelineIdx, evt.markIdx, evt.markCSec), new TimingGridStruct(timelineIdx, markIdx, oldCSec), "TimingMarkMove"));
+            Push(new UndoRedoOperation<TimingGridStruct>(evt => MoveTimingMarkWithUndo(evt.timelineIdx, evt.markIdx, evt.markCSec)), new TimingGridStruct(timelineIdx, markIdx, oldCSec), "TimingMarkMove");
             // Only PixelEditor props have their event tracks shifted. Each track is given the old
             // and new mark positions.
             if(DragEventsWithTimings)
@@ -531,7 +531,7 @@ namespace ZenriVel.PixelEditor.Core
 
          // The undo entry deletes the mark nearest the added position. Replaying that delete
          // pushes an add in turn, which provides redo.
-         Push(new UndoRedoOperation<TimingGridStruct>(evt => DeleteTimingMark(evt.timelineIdx, evt.markCSec), new TimingGridStruct(timelineIdx, 0, markNewCSec), "AddTimingMark"));
+         Push(new UndoRedoOperation<TimingGridStruct>(evt => DeleteTimingMark(evt.timelineIdx, evt.markCSec)), new TimingGridStruct(timelineIdx, 0, markNewCSec), "AddTimingMark");
          TimingGrid(timelineIdx).AddTiming(markNewCSec, 0, TotalCentiseconds);
          UnsavedSEChanges = true;
          return true;
@@ -551,7 +551,7 @@ namespace ZenriVel.PixelEditor.Core
          {
             // The inverse re-adds a mark at the csec that was passed in. It goes through
             // AddTimingMark, so the 10 cs spacing rule applies on undo too.
-            Push(new UndoRedoOperation<TimingGridStruct>(evt => AddTimingMark(evt.timelineIdx, evt.markCSec), new TimingGridStruct(timelineIdx, 0, csec), "DeleteTimingMark"));
+            Push(new UndoRedoOperation<TimingGridStruct>(evt => AddTimingMark(evt.timelineIdx, evt.markCSec)), new TimingGridStruct(timelineIdx, 0, csec), "DeleteTimingMark");
             TimingGrid(timelineIdx).DeleteTimingAtIndex(index, TotalCentiseconds);
             UnsavedSEChanges = true;
             return true;
