@@ -25,6 +25,12 @@ namespace ZenriVel.PixelEditor.Core
         public static bool SaveSettings = true;
         public static readonly string RootXmlTag = "PixelEditor";
 
+        static SharedObjects()
+        {
+            AddCollection(previews);
+            AddCollection(palettes);
+        }
+
         public static int CurrentVersion
         {
             get { return 1; }
