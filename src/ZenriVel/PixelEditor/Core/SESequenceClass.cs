@@ -5,14 +5,20 @@ using System.Text;
 using System.Xml.Linq;
 using System.Diagnostics;
 
-namespace ZenteTro
+namespace ZenriVel.PixelEditor.Core
 {
     /// <summary>
     /// Holds a loaded sequence XML document. Timing grids write their edits back into it on Save,
     /// and channels are split into meta channels and physical channels keyed by device address.
     /// </summary>
-    public class LORSequenceClass : IDisposable
+    public class SESequenceClass : IDisposable
     {
+        /// <summary>
+        /// Display names of the LOR networks by network number.
+        /// </summary>
+        public static readonly string[] LorNetNames = { "Regular", "Aux A", "Aux B", "Aux C", "Aux D", "Aux E", "Aux F", "Aux G",
+            "Aux H", "Aux I", "Aux J", "Aux K", "Aux L", "Aux M", "Aux N", "Aux O" };
+
         string musicFilename = string.Empty;
         /// <summary>
         /// Channels with no device type are meta channels and are kept in file order.
@@ -57,7 +63,53 @@ namespace ZenteTro
         public string Load(string filename)
         {
             xdoc = XDocument.Load(filename);
+            return Parse();
+        }
 
+        /// <summary>
+        /// Starts a new sequence document: the media file and author, one channel for each
+        /// distinct channel of the preview's props, a fixed grid of that spacing or a freeform
+        /// grid with a mark every fixedTimingCSec, and one track of the given length.
+        /// </summary>
+        public string Create(PreviewClass preview, int lengthCSec, string author, int fixedTimingCSec, bool freeformTiming, string mediaFile)
+        {
+            var channelList = new XElement("channels");
+            var seen = new HashSet<string>();
+            foreach (PropClass prop in preview.props.ObjecList())
+                foreach (PropNodeClass node in prop.NodeList)
+                    for (int i = 0; i < node.ChannelCount; i++)
+                    {
+                        ChannelStruct ch = node.Channels[i];
+                        if (ch.devtype == LORDeviceType.None || !seen.Add(ch.ChannelString()))
+                            continue;
+                        channelList.Add(new XElement("channel", new XAttribute("name", prop.Name + " " + ch),
+                            new XAttribute("deviceType", ch.devtype == LORDeviceType.DMX ? "DMX Universe" : ch.devtype.ToString()),
+                            new XAttribute("network", ch.netnum), new XAttribute("unit", ch.unitnum), new XAttribute("circuit", ch.circuit)));
+                    }
+            var grid = new XElement("timingGrid", new XAttribute("name", freeformTiming ? "Freeform" : "Fixed"),
+                new XAttribute("type", freeformTiming ? "freeform" : "fixed"));
+            if (freeformTiming)
+                for (int csec = 0; csec < lengthCSec; csec += Math.Max(1, fixedTimingCSec))
+                    grid.Add(new XElement("timing", new XAttribute("centisecond", csec)));
+            else
+                grid.Add(new XAttribute("spacing", fixedTimingCSec));
+            xdoc = new XDocument(new XElement("sequence",
+                new XAttribute("musicFilename", mediaFile ?? string.Empty), new XAttribute("author", author ?? string.Empty),
+                channelList, new XElement("timingGrids", grid),
+                new XElement("tracks", new XElement("track", new XAttribute("totalCentiseconds", lengthCSec), new XElement("channels")))));
+            return Parse();
+        }
+
+        /// <summary>
+        /// Removes every effect of the channel, from the document too.
+        /// </summary>
+        public void ClearMigratedChannel(BelmeVan.IChannel channel)
+        {
+            ((Channel)channel).ClearEffects();
+        }
+
+        private string Parse()
+        {
             XAttribute attrSeqLen = xdoc.Root.Attribute("musicFilename");
             if (attrSeqLen != null)      
             {
@@ -210,8 +262,15 @@ namespace ZenteTro
         /// centiseconds and cannot be edited. Any other grid keeps a sorted set of mark start
         /// times.
         /// </summary>
-        public class TimingGrid
+        public class TimingGrid : BelmeVan.TimingGrid
         {
+            int BelmeVan.ITimingGrid.this[int centisecondLimit] => TimingCount(centisecondLimit);
+            int BelmeVan.ITimingGrid.startCentisecond(int index, int centisecondLimit) => StartCentisecond(index, centisecondLimit);
+            int BelmeVan.ITimingGrid.endCentisecond(int index, int centisecondLimit) => EndCentisecond(index, centisecondLimit);
+            void BelmeVan.ITimingGrid.DragTiming(int index, int centisecond, int centisecondLimit) => DragTiming(index, centisecond, centisecondLimit);
+            void BelmeVan.ITimingGrid.AddTiming(int centisecond, int snapCentiseconds, int centisecondLimit) => AddTiming(centisecond, snapCentiseconds, centisecondLimit);
+            void BelmeVan.ITimingGrid.DeleteTimingAtIndex(int index, int centisecondLimit) => DeleteTimingAtIndex(index, centisecondLimit);
+
             private SortedList<int, int> startTimes;
             private XElement xmlNode = null;
 
@@ -517,8 +576,52 @@ namespace ZenteTro
 
         #region class Channel
 
-        public class Channel
+        public class Channel : BelmeVan.Channel
         {
+            /// <summary>
+            /// One effect of the channel as the component hands it out; an effect type the
+            /// component does not know reads as -1.
+            /// </summary>
+            private class ChannelEffectEvent : BelmeVan.EffectEvent
+            {
+                public int startCentisecond { get; set; }
+                public int endCentisecond { get; set; }
+                public int StartIntensityPercent { get; set; }
+                public int EndIntensityPercent { get; set; }
+                public BelmeVan.enumEffectType EffectType { get; set; }
+            }
+
+            public BelmeVan.EffectEvent EffectEvent(int idx)
+            {
+                BelmeVan.enumEffectType type;
+                var ev = eventList.Values[idx];
+                if (!Enum.TryParse("EFFECT_TYPE_" + ev.Effect.Replace(' ', '_').ToUpper(), out type))
+                    type = (BelmeVan.enumEffectType)(-1);
+                return new ChannelEffectEvent { startCentisecond = eventList.Keys[idx], endCentisecond = ev.EndCSec,
+                    StartIntensityPercent = ev.StartIntensity, EndIntensityPercent = ev.EndIntensity, EffectType = type };
+            }
+
+            public void ClearEffects()
+            {
+                eventList.Clear();
+                xmlNode.Elements("effect").Remove();
+            }
+
+            void BelmeVan.IChannel.ApplyEffect(BelmeVan.enumEffectType EffectType, BelmeVan.ChannelGroupNodeSnapshot startSnapshot, BelmeVan.ChannelGroupNodeSnapshot endSnapshot, int startCentisecond, int endCentisecond, int StartIntensity, int EndIntensity, BelmeVan.bitEffectPlane plane) => throw new NotSupportedException();
+            int BelmeVan.IChannel.Circuit { get => circuit; set => circuit = value; }
+            int BelmeVan.IChannel.Color { get => ColorRed | ColorGreen << 8 | ColorBlue << 16; set => throw new NotSupportedException(); }
+            BelmeVan.enumDeviceType BelmeVan.IChannel.DeviceType { get => (BelmeVan.enumDeviceType)(int)devtype; set => devtype = (LORDeviceType)(int)value; }
+            byte BelmeVan.IChannel.Unit { get => (byte)unitnum; set => unitnum = value; }
+            int BelmeVan.IChannel.Network { get => netnum; set => netnum = value; }
+            bool BelmeVan.IChannel.PhysicalSettingsAreComplete => devtype != LORDeviceType.None;
+            string BelmeVan.IChannel.DeviceTypeName => devtype.ToString();
+            BelmeVan.Channel BelmeVan.IChannelGroup.AddNewChannel() => throw new NotSupportedException();
+            BelmeVan.RGBChannel BelmeVan.IChannelGroup.AddNewRGBChannel() => throw new NotSupportedException();
+            BelmeVan.IChannelGroup BelmeVan.IChannelGroup.channelGroup(int index) => throw new NotSupportedException();
+            int BelmeVan.IChannelGroup.ChannelGroupCount => 0;
+            BelmeVan.enumChannelGroupType BelmeVan.IChannelGroup.ChannelGroupType => BelmeVan.enumChannelGroupType.CHANNEL_GROUP_TYPE_CHANNEL;
+            string BelmeVan.IChannelGroup.Name { get => Name; set => Name = value; }
+
             private XElement xmlNode;
             private readonly SortedList<int, SequenceEvent> eventList = new SortedList<int, SequenceEvent>();
 
@@ -625,7 +728,7 @@ namespace ZenteTro
                 }
 
             }
-            public string Name { get; private set; }
+            public string Name { get; set; }
             public byte ColorRed { get; private set; }
             public byte ColorGreen { get; private set; }
             public byte ColorBlue { get; private set; }
@@ -634,7 +737,7 @@ namespace ZenteTro
             public int unitnum { get; private set; }
             public int circuit { get; private set; }
 
-            public int GetEffectEventCount
+            public int EffectEventCount
             {
                 get
                 {
