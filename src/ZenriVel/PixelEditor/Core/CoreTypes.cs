@@ -246,7 +246,9 @@ namespace ZenriVel.PixelEditor.Core
         /// </summary>
         Traditional,     // traditional type of string (or group) of props over channels with color mapping
         RGB,             // RGB type of string (or group) of props over 3 channels
-        DumbRGB          // RGB type of string where the pixel editor doesn't have unique control of the color
+        DumbRGB,         // RGB type of string where the pixel editor doesn't have unique control of the color
+        Mono,
+        TraditionalColor
     }
 
     /// <summary>
@@ -260,6 +262,7 @@ namespace ZenriVel.PixelEditor.Core
         Channel_per_color,      // This is for controllers with a max of 24 channels (lor16ch), where groups of 4 are red, green, blue and white or yellow
         Multicolor_string_1_ch, // This is for color strings that only have 1 channel.  Unusual field configuration.
         Strobe_string_1_ch,     // This is for white strobe strings which only have 1 channel and they're unusual
+        Blend
     }
 
 

@@ -221,7 +221,7 @@ namespace ZenriVel.PixelEditor.Core
                 return timingGrids.Count();
             }
         }
-        public TimingGrid GetTimingGrid(int idx)
+        public BelmeVan.ITimingGrid GetTimingGrid(int idx)
         {
             return timingGrids[idx];
         }

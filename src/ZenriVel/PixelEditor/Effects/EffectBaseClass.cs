@@ -17,6 +17,11 @@ namespace ZenriVel.PixelEditor.Effects
 
         public EffectBufferClass buffer { get; set; }
 
+        /// <summary>
+        /// The file an effect reads its pictures from, if it has one.
+        /// </summary>
+        public string Filename { get; set; }
+
         public virtual int RecommendedThumbnailFrame => 0;
 
         public abstract void Render();

@@ -76,7 +76,6 @@ namespace ZenriVel.PixelEditor.Effects
 
     public class MovieEffect : EffectBaseClass
     {
-        public string Filename { get; set; } = string.Empty;
         public bool Loop { get; set; }
         public bool Stretch { get; set; }
 
