@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using Xunit;
+using ZenriVel.PixelEditor.Core;
+using ZenriVel.PixelEditor.Effects;
+
+namespace ZenriVel.Tests
+{
+    public class LibraryTests
+    {
+        static LibraryTests()
+        {
+            rgbEffectsClass.LoadEffectPlugins(null);
+        }
+
+        [Fact]
+        public void EffectRendersAndSettingsRoundTrip()
+        {
+            var buffer = new EffectBufferClass(2, 2);
+            var effects = new rgbEffectsClass(buffer);
+            effects.String2Parms("colorwash:FF0000,FF0000,1:1", 0, 10);
+            effects.Render(5);
+            Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), buffer.GetColor(1, 1).ToArgb());
+            Assert.Equal("colorwash:FF0000,FF0000,1:1", effects.Parms2String());
+            Assert.Throws<Exception>(() => effects.String2Parms("bad", 0, 10));
+            effects.StartEffect("nosuch", 0, 10);
+            Assert.True(effects.IsNone());
+        }
+
+        [Fact]
+        public void MixBlendsTwoEffects()
+        {
+            var mix = new rgbEffectsMixClass();
+            mix.EffectGenerators[0].buffer = new EffectBufferClass(1, 1);
+            mix.EffectGenerators[1].buffer = new EffectBufferClass(1, 1);
+            mix.String2Parms("blend|50|0,0|full|20|colorwash:FF0000,FF0000,1:1|colorwash:0000FE,0000FE,1:1", 0, 10);
+            mix.DoTick(1);
+            Assert.Equal(Color.FromArgb(127, 0, 127).ToArgb(), mix.GetMixedColor(MixChannel.combined, 0, 0).ToArgb());
+            Assert.Throws<Exception>(() => mix.String2Parms("a|b", 0, 1));
+        }
+
+        [Fact]
+        public void UndoAndRedoReplayGroupedOperations()
+        {
+            var manager = new UndoRedoManager();
+            var values = new List<int>();
+            void Add(int v)
+            {
+                values.Add(v);
+                manager.Push(new UndoRedoOperation<int>(x => Remove(x)), v, "add");
+            }
+            void Remove(int v)
+            {
+                values.Remove(v);
+                manager.Push(new UndoRedoOperation<int>(x => Add(x)), v, "remove");
+            }
+            using (manager.StartTransaction())
+            {
+                Add(1);
+                Add(2);
+            }
+            manager.Undo();
+            Assert.Empty(values);
+            manager.Redo();
+            Assert.Equal(2, values.Count);
+            Assert.Equal(1, manager.UndoCount);
+        }
+
+        [Fact]
+        public void MissingSequenceFileIsReported()
+        {
+            var seq = new SequenceClass(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lms"));
+            Assert.StartsWith("Cannot find LOR file: ", seq.Load());
+        }
+    }
+}
