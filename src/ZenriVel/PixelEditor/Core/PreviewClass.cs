@@ -40,7 +40,8 @@ namespace ZenriVel.PixelEditor.Core
         public override void Init()
         {
             props.InitCollection();
-            foreach (var group in propGroups.ObjecList())
+            // Groups read from XML hold only ids until they are resolved here.
+            foreach (var group in propGroups.ObjecList().Where(group => group.PropCount == 0))
                 group.InitPropList(this);
             LastChangeTime = DateTime.UtcNow;
             PropsChanged?.Invoke(this, EventArgs.Empty);
