@@ -549,9 +549,9 @@ namespace ZenriVel.PixelEditor.Core
          int index = TimingGrid(timelineIdx).FindClosestTimingIndex(csec, TotalCentiseconds);
          if(index >= 0)
          {
-            // The inverse re-adds a mark at the csec that was passed in. It goes through
-            // AddTimingMark, so the 10 cs spacing rule applies on undo too.
-            Push(new UndoRedoOperation<TimingGridStruct>(evt => AddTimingMark(evt.timelineIdx, evt.markCSec)), new TimingGridStruct(timelineIdx, 0, csec), "DeleteTimingMark");
+            // The inverse re-adds the mark where it stood. It goes through AddTimingMark, so the
+            // 10 cs spacing rule applies on undo too.
+            Push(new UndoRedoOperation<TimingGridStruct>(evt => AddTimingMark(evt.timelineIdx, evt.markCSec)), new TimingGridStruct(timelineIdx, 0, StartCentisecond(timelineIdx, index)), "DeleteTimingMark");
             TimingGrid(timelineIdx).DeleteTimingAtIndex(index, TotalCentiseconds);
             UnsavedSEChanges = true;
             return true;
