@@ -42,6 +42,32 @@ namespace ZenriVel.Tests
         }
 
         [Fact]
+        public void Xlights3SettingsImport()
+        {
+            var mix = new rgbEffectsMixClass();
+            mix.EffectGenerators[0].buffer = new EffectBufferClass(1, 1);
+            mix.EffectGenerators[1].buffer = new EffectBufferClass(1, 1);
+            var parms = new List<string> { "Color Wash", "Fire", "1 is Mask", "E1_SLIDER_ColorWash_Count=2", "ID_SLIDER_SparkleFrequency=105", "ID_SLIDER_Brightness=60" };
+            for (int i = 1; i <= 6; i++)
+                foreach (var e in new[] { "E1_", "E2_" })
+                    parms.AddRange(new[] { e + "BUTTON_Palette" + i + "=#FF0000", e + "CHECKBOX_Palette" + i + "=" + (i == 1 ? "1" : "0") });
+            mix.LoadXlights3Parms(parms.ToArray());
+            Assert.Equal("mask|0|50,50|manual|12|none:FF0000,FF0000,1;FF0000,FF0000,0;FF0000,FF0000,0;FF0000,FF0000,0;FF0000,FF0000,0;FF0000,FF0000,0:" +
+                "|colorwash:FF0000,FF0000,1;FF0000,FF0000,0;FF0000,FF0000,0;FF0000,FF0000,0;FF0000,FF0000,0;FF0000,FF0000,0:2", mix.Parms2String());
+        }
+
+        [Fact]
+        public void PluginEffectsGetAssemblyPrefix()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            File.Copy(typeof(EffectBaseClass).Assembly.Location, Path.Combine(dir, "Plugin.dll"));
+            Assert.Equal(string.Empty, rgbEffectsClass.LoadEffectPlugins(dir));
+            var effects = new rgbEffectsClass(new EffectBufferClass(1, 1));
+            effects.StartEffect("Ze-colorwash", 0, 10);
+            Assert.False(effects.IsNone());
+        }
+
+        [Fact]
         public void UndoAndRedoReplayGroupedOperations()
         {
             var manager = new UndoRedoManager();
