@@ -15,6 +15,8 @@ class Program
         return prop;
     }
 
+    static string Report(string messages) => messages == string.Empty ? "ok" : messages;
+
     static void Main(string[] args)
     {
         string folder = Path.Combine(Path.GetTempPath(), "PixelEditorExample");
@@ -31,7 +33,7 @@ class Program
         group.UpdateProps(new[] { left, right });
         preview.propGroups.Add(group);
         if (args.Length > 0)
-            Console.WriteLine("Visualizer import: " + new VisualizerImport().LoadVisFile(args[0], preview));
+            Console.WriteLine("Visualizer import: " + Report(new VisualizerImport().LoadVisFile(args[0], preview)));
         SharedObjects.Save();
 
         var seq = new SequenceClass(Path.Combine(folder, "example.lms"));
@@ -49,7 +51,7 @@ class Program
         seq.SavePEFile();
 
         var loaded = new SequenceClass(seq.LORFilename);
-        Console.WriteLine("Load: " + (loaded.Load() == string.Empty ? "ok" : "messages"));
+        Console.WriteLine("Load: " + Report(loaded.Load()));
         foreach (var row in loaded.SeqPropList)
             Console.WriteLine(row.PropName + ": " + row.EventTrackCount + " track(s), " + row.GetEventTrack(0).EventCount + " event(s)");
     }
