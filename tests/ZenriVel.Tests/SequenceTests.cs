@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -186,6 +187,9 @@ namespace ZenriVel.Tests
             Assert.Equal((255, true, 0), (red, hasEffect, green));
             left.GetIntensityValue(0, 99, out red, out _);
             Assert.InRange(red, 125, 130);
+            left.ResetTicks(0);
+            left.DoTick(1);
+            Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), left.GetMixedColor(MixChannel.combined, 0, 0).ToArgb());
             seq.WriteIntensityFile();
             using var reader = new BinaryReader(File.OpenRead(seq.BlobFilename), System.Text.Encoding.Unicode);
             Assert.Equal(new[] { SequenceClass.BlobFileVersion, 5, seq.TotalTicks, 2 }, new[] { reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32() });
@@ -211,6 +215,12 @@ namespace ZenriVel.Tests
             left.GetIntensityValue(0, 150, out byte after, out _);
             left.GetIntensityValue(3, 10, out byte other, out _);
             Assert.Equal((255, 0, 0), (red, after, other));
+            ((PropClass)left.PropOrGroup).SequenceMethod = PropSequenceMethod.Traditional;
+            seq.Preview.Init();
+            var traditional = (SequencePropSE)seq.SeqPropList.First(p => p.PropName == "Left");
+            traditional.GetEventTrack(0).CalculateIntensityValues();
+            traditional.GetIntensityValue(0, 10, out red, out _);
+            Assert.Equal(255, red);
             Assert.Equal(60, left.RemoveChannelsFromSESequence());
             seq.GetSEMatchingCount((PropClass)left.PropOrGroup, out int matched, out int events);
             Assert.Equal((60, 0), (matched, events));
