@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml.Linq;
 using Xunit;
 using ZenriVel.PixelEditor.Core;
+using ZenriVel.PixelEditor.Effects;
 
 namespace ZenriVel.Tests
 {
@@ -79,11 +80,18 @@ namespace ZenriVel.Tests
         {
             SharedObjects.SharedXmlFileName = Path.Combine(folder, "shared.xml");
             SharedObjects.previews.ClearCollection();
-            SharedObjects.previews.Add(MakePreview());
+            var saved = MakePreview();
+            saved.propViews.GetView("Front").Add(saved.props.FindByName("Left").id, 2);
+            SharedObjects.previews.Add(saved);
+            var palette = new PaletteClass { Name = "Warm", Palette = "FF0000,FFFF00,1;0000FF,0000FF,0" };
+            SharedObjects.palettes.Add(palette);
             SharedObjects.Save();
             SharedObjects.previews.ClearCollection();
+            SharedObjects.palettes.ClearCollection();
             Assert.True(SharedObjects.Load());
+            Assert.Equal(palette.Palette, SharedObjects.palettes.FindById(palette.id).Palette);
             var preview = SharedObjects.previews.FindByName("Test");
+            Assert.Equal(2, preview.propViews.GetView("Front")[preview.props.FindByName("Left").id]);
             var right = preview.props.FindByName("Right");
             Assert.Equal("Regular,02,1;Regular,02,31", right.ChannelGrid);
             Assert.Equal(60, right.TotalChannels());
@@ -203,9 +211,11 @@ namespace ZenriVel.Tests
             var doc = XDocument.Load(seq.LORFilename);
             doc.Root.Element("channels").Elements().First(c => (string)c.Attribute("unit") == "1" && (string)c.Attribute("circuit") == "1")
                 .Add(new XElement("effect", new XAttribute("type", "intensity"), new XAttribute("startCentisecond", 0), new XAttribute("endCentisecond", 500), new XAttribute("intensity", 100)));
+            doc.Root.Element("channels").Add(new XElement("channel", new XAttribute("name", "Meta")));
             doc.Save(seq.LORFilename);
             seq = new SequenceClass(seq.LORFilename);
             Assert.Equal(string.Empty, seq.Load());
+            Assert.IsType<SequencePropSE>(seq.SeqPropList.Single(p => p.PropName == "Meta"));
             var left = (SequencePropPE)seq.SeqPropList.First(p => p.PropName == "Left");
             left.ImportSESequence();
             Assert.True(File.Exists(seq.PEXmlFilename + ".Left.avi"));
