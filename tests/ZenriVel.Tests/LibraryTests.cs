@@ -6,6 +6,9 @@ using Xunit;
 using ZenriVel.PixelEditor.Core;
 using ZenriVel.PixelEditor.Effects;
 
+// Effect registration and shared objects are static, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZenriVel.Tests
 {
     public class LibraryTests
