@@ -9,15 +9,6 @@ using System.Xml;
 namespace ZenriVel.PixelEditor.Core
 {
     /// <summary>
-    /// Where a row is shown; stored in SequencePropBase.Rank.
-    /// </summary>
-    public enum PropDisplayRetrievalType
-    {
-        None = 0,
-        EffectGrid = 4
-    }
-
-    /// <summary>
     /// A parent group's row and where the child's channels start inside it.
     /// </summary>
     public class SequencePropOffset

@@ -13,9 +13,32 @@ using BelmeVan;
 
 namespace ZenriVel.PixelEditor.Core
 {
-   public partial class SequencePropSE : SequencePropBase
+   public class SequencePropSE : SequencePropBase
    {
       private readonly SeqEventCollectionSE[] EventTracks;
+
+      public SequencePropSE(IPropOrGroup prop, SequenceClass seq)
+         : base(prop, seq)
+      {
+         // The track index equals the prop's channel index, which GetEventTrack and
+         // GetIntensityValue rely on.
+         EventTracks = new SeqEventCollectionSE[prop.TotalChannels()];
+         for (Int32 i = 0; i < EventTracks.Length; i++)
+         {
+            String csname = prop.ChannelString(i);
+            IChannel seChannel = seq.FindSEChannel(csname);
+            EventTracks[i] = new SeqEventCollectionSE(this, seChannel);
+         }
+
+         Rank = 0;    // for ordering in the sequence editor grid
+      }
+      public SequencePropSE(SequenceClass seq, IChannel channel)
+         : base(null, seq)
+      {
+         EventTracks = new SeqEventCollectionSE[1];
+         EventTracks[0] = new SeqEventCollectionSE(this, channel);
+         Rank = 0;
+      }
 
       public override String PropName
       {
@@ -65,42 +88,18 @@ namespace ZenriVel.PixelEditor.Core
          writer.WriteEndElement();
       }
 
-        public SequencePropSE(IPropOrGroup prop, SequenceClass seq) : base(prop, seq)
-        {
-            // One single-channel track per prop channel, each tied to the sequence channel found
-            // by that channel's name.
-            EventTracks = new SeqEventCollectionSE[prop.TotalChannels()];
-            for (int i = 0; i < EventTracks.Length; ++i)
-            {
-                string channelName = prop.ChannelString(i);
-                IChannel channel = seq.FindSEChannel(channelName);
-                EventTracks[i] = new SeqEventCollectionSE(this, channel);
-            }
-            Rank = (int)PropDisplayRetrievalType.None;
-        }
+      public override void ReadXml(XmlReader reader)
+      {
+         // Rank is read when present. Otherwise it becomes 4 only when ShowInGrid is "True", and
+         // it keeps the constructor's 0 in every other case.
+         reader.MoveToContent();
+         String sRank = reader.GetAttribute("Rank");
+         String sShowInGrid = reader.GetAttribute("ShowInGrid");    // for Pre-split version 3 format
+         if (!String.IsNullOrEmpty(sRank))
+            Rank = Convert.ToInt32(sRank);
+         else if (sShowInGrid == "True")
+            Rank = 4;  // for Pre-split version 3 format
+      }
 
-        /// <summary>
-        /// Wraps a lone channel that has no prop, so there is no prop to take the name from.
-        /// </summary>
-        public SequencePropSE(SequenceClass seq, IChannel channel) : base(null, seq)
-        {
-            EventTracks = new SeqEventCollectionSE[1] {
-                new SeqEventCollectionSE(this, channel)
-            };
-            Rank = (int)PropDisplayRetrievalType.None;
-        }
-
-        public override void ReadXml(System.Xml.XmlReader reader)
-        {
-            reader.MoveToContent();
-            string rank = reader.GetAttribute("Rank");
-            string showInGrid = reader.GetAttribute("ShowInGrid");
-            // Files with no Rank fall back to the ShowInGrid flag. When both are missing, the rank
-            // set in the constructor stays.
-            if (!string.IsNullOrEmpty(rank))
-                Rank = Convert.ToInt32(rank);
-            else if (showInGrid == "True") //Case When upgrading
-                Rank = (int)PropDisplayRetrievalType.EffectGrid;
-        }
    }
 }
