@@ -60,14 +60,17 @@ namespace ZenriVel.Tests
         }
 
         [Fact]
-        public void PluginEffectsGetAssemblyPrefix()
+        public void PluginEffectsLoadFromTheirOwnFolder()
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
-            File.Copy(typeof(EffectBaseClass).Assembly.Location, Path.Combine(dir, "Plugin.dll"));
+            string built = Path.Combine(AppContext.BaseDirectory.Replace("ZenriVel.Tests", "XYZEffects"), "XYZEffects.dll");
+            File.Copy(built, Path.Combine(dir, "XYZEffects.dll"));
             Assert.Equal(string.Empty, rgbEffectsClass.LoadEffectPlugins(dir));
-            var effects = new rgbEffectsClass(new EffectBufferClass(1, 1));
-            effects.StartEffect("Ze-colorwash", 0, 10);
-            Assert.False(effects.IsNone());
+            var buffer = new EffectBufferClass(2, 1);
+            var effects = new rgbEffectsClass(buffer);
+            effects.StartEffect("XYZE-snow", 0, 10);
+            effects.Render(1);
+            Assert.Equal(Color.White.ToArgb(), buffer.GetColor(1, 0).ToArgb());
         }
 
         [Fact]

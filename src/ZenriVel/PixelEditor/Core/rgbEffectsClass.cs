@@ -67,8 +67,7 @@ namespace ZenriVel.PixelEditor.Core {
                 LoadEffectsFromAssembly(effectAssembly, string.Empty);
                 if (Directory.Exists(pluginPath)) {
                     foreach (var dllName in Directory.GetFiles(pluginPath, "*.dll")) {
-                        var pluginName = AssemblyName.GetAssemblyName(dllName);
-                        var otherAssembly = Assembly.Load(pluginName);
+                        var otherAssembly = Assembly.LoadFrom(dllName);
                         var assemblyName = otherAssembly.ToString();
                         var prefix = string.Empty;
                         // The prefix keeps the first two characters of the assembly's full name,
