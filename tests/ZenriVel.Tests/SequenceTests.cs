@@ -105,12 +105,25 @@ namespace ZenriVel.Tests
             File.WriteAllText(vis, "<Visualization><Background EditorWidthTwips='1000' EditorHeightTwips='1000' PicFileName='bg.jpg' PicIntensity='100'/>" +
                 "<Items><Item Name='Grp' ID='1'><AssignedObject/></Item></Items><DrawObjects>" +
                 "<DrawObject ID='1' Name='Strip' Fixture_Type='5' BulbSize='2' AssignedItem='1'><DrawPoint Type='16' X='100' Y='100'/>" +
-                "<DrawPoint Type='16' X='200' Y='100'/><DMX Universe='1' Physical_Pixel_Number='5'/></DrawObject></DrawObjects></Visualization>");
+                "<DrawPoint Type='16' X='200' Y='100'/><DMX Universe='1' Physical_Pixel_Number='5'/></DrawObject>" +
+                "<DrawObject Name='Bulb' Fixture_Type='2' Channel_Type='1' BulbSize='2'><DrawPoint Type='16' X='300' Y='300'/>" +
+                "<Channel DeviceType='1' Controller='3' Channel='5'/></DrawObject>" +
+                "<DrawObject Name='Flood' Fixture_Type='3' Channel_Type='2' BulbSize='2'><DrawPoint Type='16' X='400' Y='400'/>" +
+                "<Channel DeviceType='1' Channel='6' Color='255'/><Channel DeviceType='1' Channel='7' Color='65280'/>" +
+                "<Channel DeviceType='1' Channel='8' Color='16711680'/></DrawObject>" +
+                "<DrawObject Name='Str' Fixture_Type='1' Channel_Type='1' BulbSize='2'><DrawPoint Type='6' X='10' Y='10'/><DrawPoint Type='2' X='500' Y='10'/>" +
+                "<Channel DeviceType='7' Network='3' Channel='9'/></DrawObject></DrawObjects></Visualization>");
             var preview = new PreviewClass();
             Assert.Equal(string.Empty, new VisualizerImport().LoadVisFile(vis, preview));
             var strip = preview.props.FindByName("Strip");
             Assert.Equal(6, strip.TotalChannels());
             Assert.Equal(SequenceClass.Channel2String((int)LORDeviceType.DMX, 1, 0, 13), strip.ChannelString(0));
+            string Channels(string name) => string.Join(" ", Enumerable.Range(0, preview.props.FindByName(name).TotalChannels()).Select(preview.props.FindByName(name).ChannelString));
+            string Lor(int unit, int circuit) => SequenceClass.Channel2String((int)LORDeviceType.LOR, 0, unit, circuit);
+            Assert.Equal(Lor(3, 5), Channels("Bulb"));
+            Assert.Equal($"{Lor(1, 6)} {Lor(1, 7)} {Lor(1, 8)}", Channels("Flood"));
+            Assert.Equal("Red,Green,Blue", preview.props.FindByName("Flood").TraditionalColors);
+            Assert.Equal(SequenceClass.Channel2String((int)LORDeviceType.DMX, 3, 0, 9), Channels("Str"));
             Assert.Equal(1, preview.propGroups.FindByName("Grp").PropCount);
             Assert.Equal(20, preview.Brightness);
             File.WriteAllText(vis, "<Visualization/>");

@@ -246,9 +246,7 @@ namespace ZenriVel.PixelEditor.Core
         /// </summary>
         Traditional,     // traditional type of string (or group) of props over channels with color mapping
         RGB,             // RGB type of string (or group) of props over 3 channels
-        DumbRGB,         // RGB type of string where the pixel editor doesn't have unique control of the color
-        Mono,
-        TraditionalColor
+        DumbRGB          // RGB type of string where the pixel editor doesn't have unique control of the color
     }
 
     /// <summary>

@@ -348,9 +348,11 @@ namespace ZenriVel.PixelEditor.Core
 
             // set up props
             peProp.SequenceMethod = PropSequenceMethod.Traditional;
-            // Channel_Type 1 is treated as single colour, and any other positive value as
-            // traditional colour.
-            peProp.StringType = pixelStringType == 1 ? PropStringType.Mono : PropStringType.TraditionalColor;
+            // Channel_Type 1 is treated as single colour, one channel a node, and any other
+            // positive value as a blend of one channel per colour.
+            peProp.StringType = PropStringType.Traditional;
+            if (pixelStringType != 1)
+                peProp.TraditionalType = PropTraditionalType.Blend;
             if (useOpacity)
             {
                 int maxOpacity = Convert.ToInt32(GetAttr(fixture, "Max_Opacity", "100"));
@@ -418,7 +420,9 @@ namespace ZenriVel.PixelEditor.Core
 
             // set up props
             peProp.SequenceMethod = PropSequenceMethod.Traditional;
-            peProp.StringType = pixelStringType == 1 ? PropStringType.Mono : PropStringType.TraditionalColor;
+            peProp.StringType = PropStringType.Traditional;
+            if (pixelStringType != 1)
+                peProp.TraditionalType = PropTraditionalType.Blend;
             peProp.BulbShape = pixelBulbShape < 2 ? PropBulbShapes.Round : (PropBulbShapes)(pixelBulbShape - 2);
             peProp.SetBulbSize(pixelSize * 2);
 
