@@ -251,8 +251,8 @@ namespace ZenteTro
             fixt.SeparateIds = false;
             fixt.MaxChannels = 512;
             fixt.DeviceType = LORDeviceType.LOR;
-            // Format is network name, unit, first channel, last channel, with a trailing comma.
-            fixt.ChannelGrid = string.Format("{0},{1},{2},{3},", Network2LorName(networkId), unitNumber, lineStartChannel, endChannel);
+            // Format is network name, unit as two hex digits, first channel, last channel, with a trailing comma.
+            fixt.ChannelGrid = string.Format("{0},{1},{2},{3},", Network2LorName(networkId), unitNumber.ToString("X2"), lineStartChannel, endChannel);
             fixt.Init();
 
             return fixt;

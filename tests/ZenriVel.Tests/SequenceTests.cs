@@ -58,6 +58,9 @@ namespace ZenriVel.Tests
             Assert.Equal(2, prop.BufferHt);
             Assert.Equal("1000001005", prop.ChannelString(4));
             Assert.Equal("1000001032", prop.ChannelString(31));
+            prop.Shape = "Wreath";
+            prop.Init();
+            Assert.Equal(0, prop.NodeCount);
             prop.Shape = "Nothing";
             Assert.Throws<Exception>(() => prop.Init());
         }
@@ -144,7 +147,16 @@ namespace ZenriVel.Tests
             var row = (SequencePropPE)loaded.SeqPropList.First(p => p.PropName == "Left");
             row.GetEventTrack(0).GetEvent(0, out int start, out int end, out _, out _, out string effect);
             Assert.Equal((0, 500, Wash), (start, end, effect));
-            File.Delete(loaded.PEXmlFilename);
+            loaded.SavePEFile(Path.Combine(folder, "renamed.lms"));
+            Assert.Equal(string.Empty, new SequenceClass(loaded.LORFilename).Load());
+            var doc = XDocument.Load(loaded.PEXmlFilename);
+            doc.Root.Element("PreviewClass").Remove();
+            doc.Save(loaded.PEXmlFilename);
+            var noPreview = new SequenceClass(loaded.LORFilename);
+            Assert.Contains("Warning: no preview", noPreview.Load());
+            noPreview.SavePEFile();
+            Assert.Contains("Warning: no preview", new SequenceClass(loaded.LORFilename).Load());
+            File.Delete(seq.PEXmlFilename);
             Assert.StartsWith("Cannot find Pixel Editor file", new SequenceClass(seq.LORFilename).Load());
         }
 
@@ -211,7 +223,16 @@ namespace ZenriVel.Tests
             left.ResetTicks(0);
             left.DoTick(1);
             Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), left.GetMixedColor(MixChannel.combined, 0, 0).ToArgb());
+            var right = (SequencePropPE)seq.SeqPropList.First(p => p.PropName == "Right");
+            right.GetEventTrackPE(0).Add(0, 1000, 100, 100, Wash);
+            right.GetEventTrackPE(0).CalculateIntensityValues();
+            right.GetEventTrackPE(0).CalculateIntensityValues();
+            right.GetIntensityValue(0, 0, out red, out _);
+            Assert.Equal(255, red);
             seq.WriteIntensityFile();
+            seq.CancelCalculations();
+            right.GetEventTrackPE(0).CalculateIntensityValues();
+            Assert.True(right.GetEventTrackPE(0).NeedsRecalc());
             using var reader = new BinaryReader(File.OpenRead(seq.BlobFilename), System.Text.Encoding.Unicode);
             Assert.Equal(new[] { SequenceClass.BlobFileVersion, 5, seq.TotalTicks, 2 }, new[] { reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32() });
         }

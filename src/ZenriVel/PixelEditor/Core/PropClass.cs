@@ -1623,7 +1623,7 @@ namespace ZenriVel.PixelEditor.Core
             else
             {
                 nodesPerSpoke = Parm3;
-                spokesPerSocket = Parm2 / nodesPerSpoke;
+                spokesPerSocket = nodesPerSpoke < 1 ? 0 : Parm2 / nodesPerSpoke;
                 numSockets = Parm1 * spokesPerSocket;
             }
             if (Parm1 < 1 || nodesPerSpoke < 1)
@@ -2047,7 +2047,7 @@ namespace ZenriVel.PixelEditor.Core
 
         /// <summary>
         /// With no nodes the box defaults to -1..1 on both axes. Otherwise left and bottom start at
-        /// 1 and right and top at -1, and each node, after recomputing its own coordinates from
+        /// float.MaxValue and right and top at float.MinValue, and each node, after recomputing its own coordinates from
         /// this prop's offset, scale and rotation, widens the box through Min and Max.
         /// </summary>
         private void UpdateScreenCoordinates()
@@ -2060,10 +2060,10 @@ namespace ZenriVel.PixelEditor.Core
                 propBoundaryTop = 1f;
                 return;
             }
-            propBoundaryLeft = 1f;
-            propBoundaryRight = -1f;
-            propBoundaryBottom = 1f;
-            propBoundaryTop = -1f;
+            propBoundaryLeft = float.MaxValue;
+            propBoundaryRight = float.MinValue;
+            propBoundaryBottom = float.MaxValue;
+            propBoundaryTop = float.MinValue;
             foreach (PropNodeClass node in m_NodeList)
             {
                 node.UpdateScreenCoordinates(this);

@@ -146,8 +146,7 @@ namespace ZenriVel.PixelEditor.Core {
         }
 
         /// <summary>
-        /// Each edge starts at the opposite side so the members set it, which keeps left and bottom
-        /// at or below 1 and right and top at or above -1. Example: one member spanning 0.2 to 0.5
+        /// Each edge starts at the opposite extreme so the members alone set it. Example: one member spanning 0.2 to 0.5
         /// across gives left 0.2 and right 0.5. An empty group gets the box -1 to 1 on both axes.
         /// </summary>
         private void UpdateBoundariesPrivate() {
@@ -159,10 +158,10 @@ namespace ZenriVel.PixelEditor.Core {
                 return;
             }
 
-            propBoundaryLeft = 1f;
-            propBoundaryRight = -1f;
-            propBoundaryBottom = 1f;
-            propBoundaryTop = -1f;
+            propBoundaryLeft = float.MaxValue;
+            propBoundaryRight = float.MinValue;
+            propBoundaryBottom = float.MaxValue;
+            propBoundaryTop = float.MinValue;
             foreach (var prop in m_PropList) {
                 propBoundaryLeft = Math.Min(propBoundaryLeft, prop.propBoundaryLeft);
                 propBoundaryRight = Math.Max(propBoundaryRight, prop.propBoundaryRight);

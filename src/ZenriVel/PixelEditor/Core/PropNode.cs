@@ -137,10 +137,10 @@ namespace ZenriVel.PixelEditor.Core {
                 return;
             }
 
-            nodeBoundaryLeft = 1f;
-            nodeBoundaryRight = -1f;
-            nodeBoundaryBottom = 1f;
-            nodeBoundaryTop = -1f;
+            nodeBoundaryLeft = float.MaxValue;
+            nodeBoundaryRight = float.MinValue;
+            nodeBoundaryBottom = float.MaxValue;
+            nodeBoundaryTop = float.MinValue;
             foreach (var point in ScreenCoords) {
                 point.UpdateScreenCoordinates(prop);
                 nodeBoundaryLeft = Math.Min(nodeBoundaryLeft, point.ScreenX);

@@ -131,7 +131,7 @@ namespace ZenriVel.PixelEditor.Core
             if (m_NextEventIdx < eventList.Count)
                 GetEventParms();
             rgbMix.tick = firstTick;
-            rgbMix.EffectNone();
+            EffectNone();
         }
 
         private int CSec2Tick(int csec)
@@ -875,8 +875,7 @@ namespace ZenriVel.PixelEditor.Core
                 ClearIntensityData(); //erases existing data & creates a new blank object.
                 Reset(0);
                 int ticks = Math.Min(Sequence.TotalTicks, m_IntensityData.Count);
-                // Stops at once on cancellation. The recalculation flag is still cleared after a
-                // partial run.
+                // Stops at once on cancellation. A partial run leaves the recalculation flag set.
                 for (int tick = 0; !SeqProp.Sequence.CancellationToken.IsCancellationRequested &&tick < ticks; ++tick)
                 {
                     if (DoTick(tick))
@@ -886,7 +885,7 @@ namespace ZenriVel.PixelEditor.Core
                         SaveTickToIntensityData(intensitiesForTick);
                     }
                 }
-                m_RecalcIntensity = false;
+                m_RecalcIntensity = SeqProp.Sequence.CancellationToken.IsCancellationRequested;
                 m_LastCalcTime = DateTime.UtcNow;
             }
         }

@@ -114,7 +114,7 @@ namespace ZenriVel.PixelEditor.Core
          rgbMix.tick = firstTick;
 
          // just in case seqTickTimer is not reset before DoTick() gets called, which could lead to a crash
-         rgbMix.EffectNone();
+         EffectNone();
       }
 
       /// <summary>
@@ -1077,7 +1077,7 @@ namespace ZenriVel.PixelEditor.Core
       /// <summary>
       /// Replays the whole sequence through Reset(0) and DoTick and allocates a byte array only for
       /// ticks with an active event. If cancellation stops the loop early, the later ticks stay
-      /// null.
+      /// null and NeedsRecalc stays true.
       /// </summary>
       public override void CalculateIntensityValues()
       {
@@ -1105,7 +1105,7 @@ namespace ZenriVel.PixelEditor.Core
                }
                tick += 1;
             }
-            m_RecalcIntensity = false;
+            m_RecalcIntensity = SeqProp.Sequence.CancellationToken.IsCancellationRequested;
             m_LastCalcTime = DateTime.UtcNow;
          }
       }

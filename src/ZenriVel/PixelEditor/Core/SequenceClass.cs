@@ -1037,7 +1037,10 @@ namespace ZenriVel.PixelEditor.Core
             writer.WriteAttributeString("WaveHeight", m_WaveformHeight.ToString());
             writer.WriteAttributeString("LockTimings", m_TimingMarksLocked.ToString());
             writer.WriteAttributeString("DragEventsWithTimings", m_DragEventsWithTimings.ToString());
-            Preview.WriteXml(writer, SharedObjects.previews.XmlTag);
+            if(HasPreview)
+            {
+               Preview.WriteXml(writer, SharedObjects.previews.XmlTag);
+            }
 
             // <SeqProp>
             writer.WriteStartElement("SequenceProps");
@@ -1058,9 +1061,9 @@ namespace ZenriVel.PixelEditor.Core
             writer.Close();
          }
 
-         // The sequence file is rewritten only when it has its own changes. Otherwise only the
-         // editor file is written.
-         if(UnsavedSEChanges)
+         // The sequence file is rewritten when it has its own changes or gets a new name. Otherwise
+         // only the editor file is written.
+         if(UnsavedSEChanges || !string.IsNullOrEmpty(newFilename))
          {
             LORSeq.Save(LORFilename);
             UnsavedSEChanges = false;
@@ -1508,7 +1511,7 @@ namespace ZenriVel.PixelEditor.Core
          // Entries are visited largest buffer first, so the returned tracks come in that order.
          List<SeqEventCollectionBase> allEventTracksNeedingRecalc = new List<SeqEventCollectionBase>();
 
-         lock(SeqPropList)
+         lock(this)
          {
             foreach(SequencePropBase seqprop in SeqPropList.OrderByDescending(seqprop => seqprop.BufferSize()))
             {

@@ -283,7 +283,7 @@ namespace ZenriVel.PixelEditor.Core
             int numRealPoints = points.Where((pt) => { return (pt.Attribute("Type").Value == "16"); }).Count();
 
             // Multi-pixel bulbs won't map well, so skip them for now.
-            if (numRealPoints == 0) return null;
+            if (numRealPoints != 1) return null;
 
             PropClass peProp = StartProp(fixture);
             if (peProp == null) return null;
